@@ -27,13 +27,14 @@ internal static class ModernImprove {
     private static readonly FieldInfo SelectedRecipe =
         AccessTools.Field(typeof(InventoryGui), "m_selectedRecipe");
     private static PropertyInfo selectedItem;
+    private static Type service;
 
     internal static void Install(Harmony harmony) {
         // Throwing here lets the caller's catch unpatch everything already installed under this
         // Harmony instance.
         if (HaveMethod == null || SelectedRecipe == null)
             throw new MissingMethodException("Unsupported Valheim recipe API");
-        Type service = RuneforgingApi.CostType.Assembly.GetType(
+        service = RuneforgingApi.CostType.Assembly.GetType(
             "BalrondItemRarity.Resources.ImproveResourceService", true);
         Patch(harmony, service, "ResolveExternalContract", "FixContractLookup");
         Patch(harmony, service, "ExternalHasRequirements", "FixRequirementInvocation");
@@ -173,5 +174,13 @@ internal static class ModernImprove {
         for (int i = 0; i < cost.Count && i < __instance.m_recipeRequirementList.Length; i++)
             Plugin.ShowImproveCount(__instance.m_recipeRequirementList[i].transform, player, cost[i]);
     }
-    internal static void Cleanup() { }
+    /// <summary>
+    /// Runs after the transpilers are removed, so the service resolves its own contract again
+    /// instead of keeping the adapter's.
+    /// </summary>
+    internal static void Cleanup() {
+        if (service != null) AccessTools.Method(service, "RefreshExternalContract").Invoke(null, null);
+        service = null;
+        selectedItem = null;
+    }
 }
