@@ -51,7 +51,7 @@ namespace MultiCraft {
             minusButton.gameObject.SetActive(usable);
             amountText.gameObject.SetActive(usable);
         }
-        public bool AreCustomButtonsUsable() { return InventoryGui.instance && InventoryGui.instance.m_selectedRecipe != null; }
+        public bool AreCustomButtonsUsable() { return InventoryGui.instance && InventoryGui.instance.m_selectedRecipe.Recipe != null; }
         public void OnCraftButtonPressed() { MultiCraft_Logic.instance.StartCraftingLogic(); }
     }
 }

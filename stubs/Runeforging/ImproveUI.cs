@@ -63,7 +63,7 @@ namespace BalrondItemRarity.UI {
             label.text = player.GetInventory().CountItems(entry.Item.m_itemData.m_shared.m_name, -1, true) + "/" + entry.Amount;
         }
         public static void CompleteImprove(InventoryGui gui, Player player) {
-            ItemDrop.ItemData item = gui.m_selectedRecipe?.ItemData;
+            ItemDrop.ItemData item = gui.m_selectedRecipe.ItemData;
             if (item == null) return;
             List<ImproveCostEntry> cost = ImproveCost.GetCost(item);
             if (!ImproveCost.PlayerHasCost(player, cost)) {

@@ -28,7 +28,7 @@ namespace BalrondItemRarity {
             return false;
         }
         private static void ShowCost(InventoryGui __instance, Player player) {
-            ItemDrop.ItemData item = __instance.m_selectedRecipe?.ItemData;
+            ItemDrop.ItemData item = __instance.m_selectedRecipe.ItemData;
             if (!ImproveUIState.Active || item == null) return;
             List<ImproveCostEntry> cost = ImproveCost.GetCost(item);
             for (int i = 0; i < cost.Count && i < __instance.m_recipeRequirementList.Length; i++)

@@ -7,7 +7,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-public class RecipeDataPair {
+public struct RecipeDataPair {
     public Recipe Recipe { get; }
     public ItemDrop.ItemData ItemData { get; }
     public RecipeDataPair(Recipe recipe, ItemDrop.ItemData itemData) { Recipe = recipe; ItemData = itemData; }
@@ -40,15 +40,15 @@ public class InventoryGui : MonoBehaviour {
     }
 
     public void SetRecipe(int index, bool center) {
-        m_selectedRecipe = index >= 0 && index < m_availableRecipes.Count ? m_availableRecipes[index] : null;
+        m_selectedRecipe = index >= 0 && index < m_availableRecipes.Count ? m_availableRecipes[index] : default;
     }
-    public void UpdateRecipe(Player player, float dt) { m_recipeIcon.enabled = m_selectedRecipe != null; }
+    public void UpdateRecipe(Player player, float dt) { m_recipeIcon.enabled = m_selectedRecipe.Recipe != null || m_selectedRecipe.ItemData != null; }
     public void UpdateCraftingPanel(bool focusView = false) {
         m_availableRecipes = Player.m_localPlayer.m_knownRecipes.Select(r => new RecipeDataPair(r, null)).ToList();
-        SetRecipe(System.Math.Max(0, m_availableRecipes.FindIndex(p => p.Recipe == m_selectedRecipe?.Recipe)), focusView);
+        SetRecipe(System.Math.Max(0, m_availableRecipes.FindIndex(p => p.Recipe == m_selectedRecipe.Recipe)), focusView);
     }
     public void OnCraftPressed() {
-        if (m_selectedRecipe == null || !Player.m_localPlayer) return;
+        if (m_selectedRecipe.Recipe == null || !Player.m_localPlayer) return;
         m_craftRecipe = m_selectedRecipe.Recipe;
         m_craftUpgradeItem = m_selectedRecipe.ItemData;
         m_craftVariant = m_selectedVariant;
