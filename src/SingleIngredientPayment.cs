@@ -45,12 +45,14 @@ internal static class SingleIngredientPayment
     private static IEnumerable<CodeInstruction> Transpile(IEnumerable<CodeInstruction> instructions, ILGenerator generator)
     {
         var result = instructions.Select(i => new CodeInstruction(i)).ToList();
-        var getFirst = AccessTools.Method(typeof(Player), "GetFirstRequiredItem");
-        var first = result.FindIndex(i => i.Calls(getFirst));
+        var selections = result.Where(i => i.Calls(AccessTools.Method(typeof(Player), "GetFirstRequiredItem"))).ToArray();
         var removal = result.Where(i => i.Calls(AccessTools.Method(typeof(Inventory), "RemoveItem", new[] { typeof(ItemDrop.ItemData), typeof(int) }))).ToArray();
         // The selection is the local stored from the one GetFirstRequiredItem call, and its amount
         // the out local passed to it.
-        if (first < 1 || result.Count(i => i.Calls(getFirst)) != 1 || !result[first + 1].IsStloc() || removal.Length != 1 ||
+        if (selections.Length != 1 || removal.Length != 1)
+            throw new InvalidOperationException("Unrecognized single-ingredient selection");
+        var first = result.IndexOf(selections[0]);
+        if (first < 1 || !result[first + 1].IsStloc() ||
             (result[first - 1].opcode != OpCodes.Ldloca_S && result[first - 1].opcode != OpCodes.Ldloca))
             throw new InvalidOperationException("Unrecognized single-ingredient selection");
         removal[0].opcode = OpCodes.Call;
