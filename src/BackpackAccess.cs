@@ -36,13 +36,13 @@ internal static class BackpackAccess
         // balanced.
         __state = RuneforgingApi.Active && ABAPI.IsLoaded() && Suppress != null && Unsuppress != null;
         if (__state && paymentDepth++ == 0)
-            Suppress("local.multicraft.azucraftyboxes.compatibility");
+            Suppress(Id);
     }
 
     internal static void EndCheckedPayment(bool __state)
     {
         if (__state && --paymentDepth == 0)
-            Unsuppress("local.multicraft.azucraftyboxes.compatibility");
+            Unsuppress(Id);
     }
 
     private static Func<T> Bind<T>(string name)
