@@ -44,13 +44,13 @@ internal static class ModernImprove {
         // the finalizer, so it still runs when the method throws.
         foreach (string method in new[] { "UpdateRecipe", "UpdateCraftingPanel", "OnCraftPressed" })
             harmony.Patch(AccessTools.Method(typeof(InventoryGui), method), 
-                new HarmonyMethod(typeof(BackpackAccess), "BeginCheckedPayment") { priority = 800 }, null, null,
-                new HarmonyMethod(typeof(BackpackAccess), "EndCheckedPayment") { priority = 0 });
+                new HarmonyMethod(typeof(BackpackAccess), "BeginCheckedPayment") { priority = Priority.First }, null, null,
+                new HarmonyMethod(typeof(BackpackAccess), "EndCheckedPayment") { priority = Priority.Last });
         // At priority 0 this postfix runs after other postfixes, so the counts it writes are the
         // ones left on screen.
         foreach (string method in new[] { "UpdateRecipe", "UpdateCraftingPanel" })
             harmony.Patch(AccessTools.Method(typeof(InventoryGui), method), null,
-                new HarmonyMethod(typeof(ModernImprove), "ShowCounts") { priority = 0 });
+                new HarmonyMethod(typeof(ModernImprove), "ShowCounts") { priority = Priority.Last });
 
         // This runs only after the three transpilers are in place, so whatever it triggers uses
         // the patched bodies.
@@ -122,7 +122,7 @@ internal static class ModernImprove {
     private static object InvokeRequirements(MethodBase method, object target, object[] args) {
         // Any other call shape throws instead of being guessed at. The result is boxed because it
         // replaces Invoke's object return.
-        if (method != (MethodBase)HaveMethod || !(target is Player player) || args.Length != 3 || !(args[0] is Piece.Requirement[] requirements))
+        if (method != HaveMethod || !(target is Player player) || args.Length != 3 || !(args[0] is Piece.Requirement[] requirements))
             throw new InvalidOperationException("Unexpected Improve requirements contract");
         // A plan exists only when every requirement can be covered, so non-null means affordable.
         return InventoryPaymentPlan.Create(player, InventoryPaymentPlan.Requirements(requirements, 1, 1, false), false) != null;
