@@ -82,10 +82,10 @@ internal static class CraftPaymentGate
         // amount.
         var costs = selected == null
             ? InventoryPaymentPlan.Requirements(target.m_resources, qualityLevel, count, upgrader)
-            : (IEnumerable<InventoryPaymentPlan.Cost>)new[] { new InventoryPaymentPlan.Cost { Item = selected.m_dropPrefab.GetComponent<ItemDrop>(), Amount = amount, Quality = selected.m_quality } };
+            : new[] { new InventoryPaymentPlan.Cost { Item = selected.m_dropPrefab.GetComponent<ItemDrop>(), Amount = amount, Quality = selected.m_quality } };
         Inventory backpack;
-        var includeBackpack = selected != null && !player.GetInventory().ContainsItem(selected) && (!BackpackAccess.Modern || !BackpackAccess.TryGet(player, out backpack));
-        var plan = InventoryPaymentPlan.Create(player, costs, includeBackpack);
+        var chestsOnly = selected != null && !player.GetInventory().ContainsItem(selected) && (!BackpackAccess.Modern || !BackpackAccess.TryGet(player, out backpack));
+        var plan = InventoryPaymentPlan.Create(player, costs, chestsOnly);
         // The cheat check is taken before Commit removes items. MaterialsCheated later returns
         // this snapshot.
         scope.Cheated = player.GetInventory().ItemCheated(target.m_resources, -1, true);
