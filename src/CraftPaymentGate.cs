@@ -83,8 +83,7 @@ internal static class CraftPaymentGate
         var costs = selected == null
             ? InventoryPaymentPlan.Requirements(target.m_resources, qualityLevel, count, upgrader)
             : new[] { new InventoryPaymentPlan.Cost { Item = selected.m_dropPrefab.GetComponent<ItemDrop>(), Amount = amount, Quality = selected.m_quality } };
-        Inventory backpack;
-        var chestsOnly = selected != null && !player.GetInventory().ContainsItem(selected) && (!BackpackAccess.Modern || !BackpackAccess.TryGet(player, out backpack));
+        var chestsOnly = selected != null && !player.GetInventory().ContainsItem(selected) && (!BackpackAccess.Modern || !BackpackAccess.TryGet(player, out _));
         var plan = InventoryPaymentPlan.Create(player, costs, chestsOnly);
         // The cheat check is taken before Commit removes items. MaterialsCheated later returns
         // this snapshot.

@@ -159,8 +159,7 @@ public sealed class Plugin : BaseUnityPlugin {
     /// and world level. Otherwise the original filtered count is returned.
     /// </summary>
     private static int CountImproveMaterial(Inventory inventory, string name, int quality, bool matchWorldLevel) {
-        Inventory backpack;
-        if (!UseStorage(inventory) && !BackpackAccess.TryGet(Player.m_localPlayer, out backpack))
+        if (!UseStorage(inventory) && !BackpackAccess.TryGet(Player.m_localPlayer, out _))
             return inventory.CountItems(name, quality, matchWorldLevel);
         return InventoryPaymentPlan.CountAvailable(Player.m_localPlayer, name);
     }
@@ -190,8 +189,7 @@ public sealed class Plugin : BaseUnityPlugin {
     /// original run when there is no player, or when storage is prevented and no backpack exists.
     /// </summary>
     private static bool CountAvailable(string itemName, ref int __result) {
-        Inventory backpack;
-        if (Player.m_localPlayer == null || (shouldPrevent() && !BackpackAccess.TryGet(Player.m_localPlayer, out backpack) )) return true;
+        if (Player.m_localPlayer == null || (shouldPrevent() && !BackpackAccess.TryGet(Player.m_localPlayer, out _) )) return true;
         __result = InventoryPaymentPlan.CountAvailable(Player.m_localPlayer, itemName);
         return false;
     }
